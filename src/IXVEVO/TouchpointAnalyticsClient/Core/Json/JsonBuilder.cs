@@ -1,0 +1,118 @@
+using IXVEVO.TouchpointAnalyticsClient.API.DataGeneration;
+using IXVEVO.TouchpointAnalyticsClient.Commons;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Constants;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
+using IXVEVO.TouchpointAnalyticsClient.Core.Objects;
+using IXVEVO.TouchpointAnalyticsClient.Core.Providers;
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Objects;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Parsers;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Processor;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
+{
+    /// <summary>
+    /// Turns itself into the runner's unit transformer and passes providers through a
+    /// ProviderRunner built on CoreProviderLoader.
+    /// </summary>
+    internal class JsonBuilder : IUnitTransformer
+    {
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(JsonBuilder));
+
+        private ProviderRunner _providerRunner;
+
+        public JsonBuilder()
+        {
+            _providerRunner = new ProviderRunner(new CoreProviderLoader()) {
+                UnitTransformer = (IUnitTransformer)this
+            };
+            if (TestingProperties.Instance.TestMode)
+            {
+                if (TestingProperties.Instance.MaxConcurrentThreads.HasValue)
+                {
+                    if (TestingProperties.Instance.MaxConcurrentThreads.HasValue)
+                    {
+                        _providerRunner.MaxConcurrentProviders = (int)TestingProperties.Instance.MaxConcurrentThreads;
+                    }
+                }
+            }
+            int num = 0;
+            // The size is configured in megabytes and converted to bytes, e.g. 1.5 MB becomes
+            // floor(1.5 * 1024 * 1024) = 1572864.
+            float? nullable = TaConfigurationFile.Instance.ReadFloat("general.maxHistoryFileSizeMB");
+            if (nullable.HasValue)
+            {
+                num = (int)Math.Floor((double)((nullable.Value * 1024f) * 1024f));
+            }
+            int maxHistoryFileSize = num;
+            // A missing, zero or negative setting leaves the runner's own default limit in place.
+            if (num > 0)
+            {
+                _providerRunner.MaxHistoryFileSize = maxHistoryFileSize;
+            }
+        }
+
+        /// <summary>
+        /// Runs every provider that survives loading, refreshing and filtering, and returns the
+        /// files the runner produces.
+        /// </summary>
+        internal List<FileInfo> GetFilesForProviders()
+        {
+            return _providerRunner.Run();
+        }
+
+        /// <summary>
+        /// Compares the installer list saved in the properties with the current one, and on a
+        /// change deletes the saved system provider state so it is rebuilt.
+        /// </summary>
+        private void ResetState()
+        {
+            try
+            {
+                string deployers = TouchpointAnalyticsClientProperties.Deployers;
+                string deployers2 = TaInstallerUtils.Deployers;
+                LOG.Debug("Deployers: Old -> " + deployers + " | New -> " + deployers2);
+                if (deployers != deployers2)
+                {
+LOG.Info("Resetting state...");
+                    // Only the system provider's state file is removed; other providers keep their
+                    // saved state.
+                    string text = Path.Combine(TouchpointAnalyticsClientConstants.ProviderStateFolder, "IXVEVO.TouchpointAnalyticsClient.Providers.System.SystemProvider.dat");
+                    if (File.Exists(text))
+                    {
+                        LOG.Info("Resetting system state...");
+                        File.Delete(text);
+LOG.Info("Reset!");
+                    }
+                    // Stores the new installer list so the reset happens once per change and not
+                    // on every run.
+                    TouchpointAnalyticsClientPropertiesIni.Deployers = deployers2;
+                }
+                else
+                {
+                    LOG.Info("Not resetting state.");
+                }
+            }
+            catch (Exception ex)
+            {
+                LOG.Error("Exception while resetting state", ex);
+            }
+        }
+
+        /// <summary>
+        /// Intentionally empty: units pass through unchanged.
+        /// </summary>
+        public void Transform(Unit unit)
+        {
+        }
+    }
+}
