@@ -8,13 +8,10 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Principal;
-using TouchpointAnalyticsClientAPI.Code.States;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Service;
 using System.Security.Cryptography;
-using IXVEVO.TouchpointAnalyticsClient.Commons.DeviceInfo;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
-using IXVEVO.TouchpointAnalyticsClient.Commons.AppConfig;
 using log4net.Appender;
 using log4net.Config;
 

@@ -4,9 +4,7 @@ using Microsoft.Win32;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Threading;
-using IXVEVO.TouchpointAnalyticsClient.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.CriticalEvent;
-using IXVEVO.TouchpointAnalyticsClient.Main.Common;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Core
 {

@@ -1,15 +1,12 @@
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
-using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Objects;
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
-using IXVEVO.TouchpointAnalyticsClient.Commons.JsonWmiResults;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Core.Json;
 using IXVEVO.TouchpointAnalyticsClient.Core.Objects;
-using IXVEVO.TouchpointAnalyticsClient.PowerConfig;
 using log4net;
 using Microsoft.Win32;
 using System;
@@ -22,15 +19,11 @@ using System.Reflection;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Windows.Forms;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Instrumentation;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Helpers;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Handler;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 using TouchpointAnalyticsClientAPI.Code.Cloud.Utils;
-using IXVEVO.TouchpointAnalyticsClient.CspProvider;
-using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Transport;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Core
 {

@@ -1,4 +1,3 @@
-using IXVEVO.TouchpointAnalyticsClient.Commons.DeviceInfo;
 using System;
 using log4net;
 using log4net.Config;
@@ -8,7 +7,6 @@ using log4net.Repository.Hierarchy;
 using log4net.Appender;
 using System.Reflection;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
-using IXVEVO.TouchpointAnalyticsClient.Commons.AppConfig;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using Microsoft.Win32;
@@ -39,8 +37,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     throw new ArgumentException("logDirectory is missing");
                 }
 
-                // This check tests logDirectory again, so a missing prefix is not rejected here.
-                if (string.IsNullOrEmpty(logDirectory))
+                if (string.IsNullOrEmpty(logPrefix))
                 {
                     throw new ArgumentException("logPrefix is missing");
                 }

@@ -217,7 +217,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             // ALREADY_RUNNING instead of waiting.
             if (!singleInstanceMutex.WaitOne(TimeSpan.Zero, true))
             {
-                TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.ALREADY_RUNNING, forceClose: false);
+                TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.ALREADY_RUNNING, updateHash: false);
             }
             UpdateAccountNameIfNeeded(argumentList);
             Program application = new Program(args, true, true, true);

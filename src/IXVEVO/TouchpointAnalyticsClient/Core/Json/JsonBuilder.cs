@@ -1,7 +1,6 @@
 using IXVEVO.TouchpointAnalyticsClient.API.DataGeneration;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Constants;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
@@ -13,9 +12,6 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Objects;
-using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Parsers;
-using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Processor;
 using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Core.Json

@@ -2,7 +2,6 @@ using IXVEVO.TouchpointAnalyticsClient.API.Providers;
 using IXVEVO.TouchpointAnalyticsClient.API.Providers.HPApps;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Constants;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;

@@ -1,4 +1,3 @@
-using IXVEVO.TouchpointAnalyticsClient.Commons.Constants;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Helper;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;

@@ -8,6 +8,7 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
         ACK,
         Error,
         Suspend,
-        Resume
+        Resume,
+        Connection
     };
 }
