@@ -1,6 +1,8 @@
+using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using Newtonsoft.Json.Linq;
-using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons
 {
@@ -9,10 +11,30 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons
     /// </summary>
     public abstract class Provider
     {
-        public virtual string Name => throw new NotImplementedException();
+        /// <summary>
+        /// The short name used in the configuration keys providers.&lt;Name&gt;.*: the type name
+        /// without its "Provider" suffix, e.g. "HPApps" for HPAppsProvider.
+        /// </summary>
+        public virtual string Name
+        {
+            get
+            {
+                string name = GetType().Name;
+                return name.EndsWith("Provider") && name.Length > "Provider".Length ? name.Substring(0, name.Length - "Provider".Length) : name;
+            }
+        }
 
+        /// <summary>
+        /// Collects this provider's events.
+        /// </summary>
         public abstract List<JObject> Execute();
 
-        public virtual void RefreshState() => throw new NotImplementedException();
+        /// <summary>
+        /// Drops the saved state, so the next run starts from scratch.
+        /// </summary>
+        public virtual void RefreshState()
+        {
+            FileSystemUtils.DeleteFile(Path.Combine(TouchpointAnalyticsClientConstants.ProviderStateFolder, GetType().FullName + ".dat"));
+        }
     }
 }

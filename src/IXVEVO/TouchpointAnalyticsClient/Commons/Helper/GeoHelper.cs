@@ -12,7 +12,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Helper
         {
             try
             {
-                return RegionInfo.CurrentRegion.TwoLetterISORegionName;
+                string code = RegionInfo.CurrentRegion.TwoLetterISORegionName;
+                return code == "IV" ? null : code; // the invariant region: none is set
             }
             catch (Exception)
             {

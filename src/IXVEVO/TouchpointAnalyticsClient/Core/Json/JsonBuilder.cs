@@ -63,6 +63,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
         /// </summary>
         internal List<FileInfo> GetFilesForProviders()
         {
+            ResetState();
             return _providerRunner.Run();
         }
 
