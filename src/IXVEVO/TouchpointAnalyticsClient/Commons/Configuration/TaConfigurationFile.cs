@@ -28,16 +28,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
         private TaConfigurationFile() { }
 
         /// <summary>
-        /// Reads the file again, restoring the default copy when it is missing.
+        /// Reads the file again, restoring the default copy when it is missing; throws
+        /// FileNotFoundException when neither is there.
         /// </summary>
         public void RefreshFile()
         {
             BackingFile.Refresh();
             if (!BackingFile.Exists && !CopyConfigFromInstallPath())
-            {
-                _content = new JObject();
-                return;
-            }
+                throw new FileNotFoundException("No configuration file and no default copy to restore", BackingFile.FullName);
             _content = JObject.Parse(File.ReadAllText(BackingFile.FullName));
         }
 
