@@ -36,10 +36,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.Contains("is Disabled. It will now halt.", TestHost.ReadLog());
         }
 
-        /// <summary>
-        /// The startup check of an INI file: what the next run's store says of it, and that a reset
-        /// (as Program does for an unknown or tampered file) leaves a file the store then trusts.
-        /// </summary>
+        /// <summary>The next run's verdict on an INI file; Program's reset makes it trusted again.</summary>
         [Theory]
         [InlineData("unknown", HashStore.HashMatchingResult.NotInStore)]
         [InlineData("edited", HashStore.HashMatchingResult.MismatchHashes)]
@@ -79,10 +76,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             Assert.Equal(HashStore.HashMatchingResult.MatchingHashes, NextRunStore().Validate(ini));
         }
 
-        /// <summary>
-        /// A configuration file edited by hand is replaced by the default copy beside the exe; with
-        /// no default copy to restore, the run ends with CONFIGURATION_UNAVAILABLE.
-        /// </summary>
+        /// <summary>With no default copy to restore, the run ends with CONFIGURATION_UNAVAILABLE.</summary>
         [Theory]
         [InlineData(true, 0)]
         [InlineData(false, 3)]
@@ -188,10 +182,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 k.SetValue(name, value);
         }
 
-        /// <summary>
-        /// The installed version comes from the client's own uninstall entry, or, when that is
-        /// missing, from the product the Touchpoint Manager upgrade code maps to.
-        /// </summary>
+        /// <summary>The version is read from the client's uninstall entry, else from the product the upgrade code maps to.</summary>
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
