@@ -186,8 +186,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             foreach (string step in new[] { "RefreshProviders", "FilterProviders" })
                 typeof(CoreProviderLoader).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(loader, new object[] { providers });
             FileVersioning.Instance.Commit();
-            File.Delete(TaConfigurationFile.Instance.BackingFile.FullName);
-            TaConfigurationFile.Instance.RefreshFile(); // back to the default copy for the tests that follow
 
             Assert.Equal(new[] { "Due" }, providers.Select(p => p.Name));
             Assert.False(File.Exists(dueState));
