@@ -83,11 +83,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Security
 
         /// <summary>
         /// Called through reflection when the process exits; a run that saw a mismatch keeps the
-        /// store as it was.
+        /// store as it was, and a data folder removed by the run (uninstall) stays removed.
         /// </summary>
         private void Save()
         {
-            if (!EvilAfoot)
+            if (!EvilAfoot && Directory.Exists(Path.GetDirectoryName(STORE_PATH)))
                 Persist();
         }
 
