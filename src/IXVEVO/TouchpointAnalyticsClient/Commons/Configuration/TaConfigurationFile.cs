@@ -62,6 +62,16 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Configuration
             return true;
         }
 
+        /// <summary>
+        /// Takes a configuration received from the cloud; the file is replaced, and its hash
+        /// recorded, on the next FileVersioning Commit.
+        /// </summary>
+        public void Replace(string json)
+        {
+            _content = JObject.Parse(json);
+            FileVersioning.Instance.SetString(BackingFile, json);
+        }
+
         public string ReadString(string key)
         {
             if (_content == null)

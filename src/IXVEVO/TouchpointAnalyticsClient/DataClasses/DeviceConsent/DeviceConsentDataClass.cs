@@ -1,10 +1,21 @@
 using IXVEVO.TouchpointAnalyticsClient.API;
-using System;
 
 namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.DeviceConsent
 {
+    /// <summary>
+    /// The DeviceConsent event (7.51): the consent record as the cloud receives it.
+    /// </summary>
     public class DeviceConsentDataClass
     {
-        public DeviceConsentDataClass(ConsentRecord record) => throw new NotImplementedException();
+        public bool Accepted { get; }
+        public string Version { get; }
+        public string Date { get; }
+
+        public DeviceConsentDataClass(ConsentRecord record)
+        {
+            Accepted = record.Accepted;
+            Version = record.Version;
+            Date = record.Date;
+        }
     }
 }
