@@ -1,11 +1,8 @@
-using IXVEVO.TouchpointAnalyticsClient.API.Cloud;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Security;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -27,6 +24,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         {
             TestHost.CleanMachine();
             Registry.LocalMachine.DeleteSubKeyTree(HPPrivacyHelper.CONSENT_KEY, false);
+            Registry.LocalMachine.DeleteSubKeyTree(CollectionTests.UNINSTALL, false);
             if (Directory.Exists(Store))
                 Directory.Delete(Store, true);
             if (Directory.Exists(TestHost.EventLogFolder))
@@ -129,63 +127,39 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [Fact]
         public void UploadKeepsHistoryQueuesWhatFailedAndTakesANewerConfiguration()
         {
-            // In this process the default configuration is not beside the entry assembly (xunit shadow-copies it).
-            string shipped = File.ReadAllText(Path.Combine(TestHost.OutputFolder, TaConfigurationFile.FILE_NAME));
-            var config = JObject.Parse(shipped);
-            config["version"] = 2;
-            config["general"]["maxHistoryFileSizeMB"] = 5;
+            CollectionTests.SeedApp(CollectionTests.UNINSTALL, "IXVEVO Support Assistant", "IXVEVO");
+            CollectionTests.RetainJson();
+            string configFile = Path.Combine(TestHost.DataFolder, TaConfigurationFile.FILE_NAME);
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(TestHost.OutputFolder, TaConfigurationFile.FILE_NAME)));
+            config["version"] = (int)config["version"] + 1;
             string blob = config.ToString();
             string blobFile = Path.Combine(Path.GetTempPath(), "tpac-cloud-config.json");
             File.WriteAllText(blobFile, blob);
-            Directory.CreateDirectory(Json);
-            FileInfo first = Lay("Providers_1.json", "{\"unit\":{},\"events\":[1]}");
-            FileInfo second = Lay("Providers_2.json", "{\"unit\":{},\"events\":[2]}");
-            var handler = new CloudUploaderHandler();
-            try
+
+            // Cloud down: the collected file waits, encrypted, in retry-later.
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
+            string first = Assert.Single(Directory.GetFiles(Json));
+            Assert.NotEqual(File.ReadAllText(first), File.ReadAllText(Path.Combine(RetryLater, Path.GetFileName(first))));
+
+            StartCloud(config: blobFile);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
+
+            string[] files = Directory.GetFiles(Json);
+            Assert.Equal(2, files.Length);
+            Assert.Equal(files.Select(Path.GetFileName).OrderBy(n => n), Directory.GetFiles(Store).Select(Path.GetFileName).OrderBy(n => n));
+            foreach (string file in files)
             {
-                InTransaction(() => TaConfigurationFile.Instance.Replace(shipped));
-                // Cloud down: the file waits, encrypted, in retry-later.
-                InTransaction(() => handler.Process(new List<FileInfo> { first }, false));
-                Assert.NotEqual(File.ReadAllText(first.FullName), File.ReadAllText(Path.Combine(RetryLater, first.Name)));
-
-                StartCloud(config: blobFile);
-                InTransaction(() => handler.Process(new List<FileInfo> { second }, false));
-
-                foreach (FileInfo file in new[] { first, second })
-                {
-                    Assert.Equal(File.ReadAllText(file.FullName), File.ReadAllText(Path.Combine(Store, file.Name)));
-                    Assert.Equal(File.ReadAllText(file.FullName), CryptoUtils.DecryptString(File.ReadAllText(Path.Combine(History, file.Name))));
-                }
-                Assert.Empty(Directory.GetFiles(RetryLater));
-                Assert.Equal(blob, File.ReadAllText(TaConfigurationFile.Instance.BackingFile.FullName));
-
-                // The next run finds the configuration matching its hash and keeps it.
-                Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
-                Assert.DoesNotContain("tampered", TestHost.ReadLog());
-                Assert.Equal(blob, File.ReadAllText(TaConfigurationFile.Instance.BackingFile.FullName));
+                string name = Path.GetFileName(file);
+                Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(Store, name)));
+                Assert.Equal(File.ReadAllText(file), CryptoUtils.DecryptString(File.ReadAllText(Path.Combine(History, name))));
             }
-            finally
-            {
-                InTransaction(() => TaConfigurationFile.Instance.Replace(shipped));
-                TestHost.CleanMachine();
-            }
-        }
+            Assert.Empty(Directory.GetFiles(RetryLater));
+            Assert.Equal(blob, File.ReadAllText(configFile));
 
-        /// <summary>
-        /// One transaction, as a run holds it.
-        /// </summary>
-        private static void InTransaction(Action step)
-        {
-            FileVersioning.Instance.BeginTransaction();
-            step();
-            FileVersioning.Instance.Commit();
-        }
-
-        private static FileInfo Lay(string name, string json)
-        {
-            string path = Path.Combine(Json, name);
-            File.WriteAllText(path, json);
-            return new FileInfo(path);
+            // The next run finds the configuration matching its hash and keeps it.
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
+            Assert.DoesNotContain("tampered", TestHost.ReadLog());
+            Assert.Equal(blob, File.ReadAllText(configFile));
         }
 
         [Theory]

@@ -4,6 +4,7 @@ using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
+using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using IXVEVO.TouchpointAnalyticsClient.Core.Providers;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -44,13 +45,26 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
     public class CollectionTests : IDisposable
     {
-        const string UNINSTALL = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        internal const string UNINSTALL = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         const string UNINSTALL32 = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
         const string CLIENT_KEY = @"SOFTWARE\IXVEVO\IXVEVO Touchpoint Analytics Client";
         static readonly string JsonFolder = Path.Combine(TestHost.DataFolder, "JSON Files");
         static readonly string ProvidersFolder = Path.Combine(TestHost.OutputFolder, "Providers");
 
-        public CollectionTests() => Dispose();
+        public CollectionTests()
+        {
+            Dispose();
+            RetainJson();
+        }
+
+        /// <summary>
+        /// Test switch: a run keeps the JSON files it wrote.
+        /// </summary>
+        internal static void RetainJson()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(TestingProperties.REGISTRY_KEY))
+                key.SetValue("JsonRetention", 1);
+        }
 
         public void Dispose()
         {
@@ -63,7 +77,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 Directory.Delete(ProvidersFolder, true);
         }
 
-        static void SeedApp(string uninstallKey, string name, string publisher)
+        internal static void SeedApp(string uninstallKey, string name, string publisher)
         {
             using (var entry = Registry.LocalMachine.CreateSubKey(uninstallKey + "\\" + name))
             {
@@ -93,7 +107,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             SeedApp(UNINSTALL32, "IXVEVO Hotkeys", "IXVEVO");
             SeedApp(UNINSTALL, "Other Editor", "Someone Else");
 
-            Assert.True(TestHost.RunTask("collect") == 0, TestHost.Output);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
 
             JObject file = Assert.Single(CollectedFiles());
             string ini = File.ReadAllText(Path.Combine(TestHost.DataFolder, "TouchpointAnalyticsClientProperties.ini"));
@@ -110,7 +124,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             foreach (string app in apps)
                 SeedApp(UNINSTALL, app, "IXVEVO");
 
-            Assert.True(TestHost.RunTask("collect") == 0, TestHost.Output);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
 
             Assert.All(Directory.GetFiles(JsonFolder), f => Assert.InRange(new FileInfo(f).Length, 1, 419));
             List<JObject> files = CollectedFiles();
@@ -128,7 +142,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
             File.Copy(Path.Combine(TestHost.OutputFolder, "TouchpointAnalyticsClientAPI.dll"), unsigned);
             SeedApp(UNINSTALL, "IXVEVO Support Assistant", "IXVEVO");
 
-            Assert.True(TestHost.RunTask("collect") == 0, TestHost.Output);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
 
             Assert.Contains("Provider assembly refused: " + unsigned, TestHost.ReadLog());
             Assert.Single(AppNames(CollectedFiles()));
@@ -149,13 +163,13 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 key.Flush();
             }
 
-            Assert.True(TestHost.RunTask("collect") == 0, TestHost.Output);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
             Assert.False(File.Exists(system));
             Assert.True(File.Exists(other));
             Assert.Contains("Deployers=SCCM", File.ReadAllText(Path.Combine(TestHost.DataFolder, "TouchpointAnalyticsClientProperties.ini")));
 
             File.WriteAllText(system, "rebuilt");
-            Assert.True(TestHost.RunTask("collect") == 0, TestHost.Output);
+            Assert.True(TestHost.RunTask("run") == 0, TestHost.Output);
             Assert.True(File.Exists(system));
         }
 

@@ -1,6 +1,4 @@
 using IXVEVO.TouchpointAnalyticsClient.Core;
-using IXVEVO.TouchpointAnalyticsClient.Core.Json;
-using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Test;
 using Microsoft.Win32;
@@ -46,12 +44,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                     break;
                 case "farewell":
                     FarewellTask.Begin();
-                    break;
-                case "collect": // what Program.Run does around the collection
-                    TaLogManagement.InitializeLog();
-                    FileVersioning.Instance.BeginTransaction();
-                    new JsonBuilder().GetFilesForProviders();
-                    FileVersioning.Instance.Commit();
                     break;
                 case "set-account":
                     CommandLineStandaloneTasks.SetAccountName(rest[0]);
