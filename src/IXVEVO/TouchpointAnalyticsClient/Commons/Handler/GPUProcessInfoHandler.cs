@@ -1,7 +1,6 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons.Utils;
 using System;
 using System.Diagnostics;
-using System.IO;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
 {
@@ -19,7 +18,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         {
             foreach (Process process in Process.GetProcessesByName(GPU_PROCESS_NAME))
             {
-                if (GetParentId(process) == parentId)
+                if (ProcessUtils.GetParentProcessId(process.Id) == parentId)
                     process.Kill();
             }
         }
@@ -28,20 +27,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Handler
         {
             foreach (Process process in Process.GetProcessesByName(GPU_PROCESS_NAME))
                 process.Kill();
-        }
-
-        private static int GetParentId(Process process)
-        {
-            int parentId = Convert.ToInt32(WmiUtils.GetSingleWmiValue<uint>(
-                "root\\cimv2:Win32_Process WHERE ProcessId=" + process.Id, "ParentProcessId"));
-            // Without WMI (Mono on Linux) the parent is the second field after the name in /proc/<pid>/stat.
-            string stat = "/proc/" + process.Id + "/stat";
-            if (parentId == 0 && File.Exists(stat))
-            {
-                string text = File.ReadAllText(stat);
-                parentId = int.Parse(text.Substring(text.LastIndexOf(')') + 2).Split(' ')[1]);
-            }
-            return parentId;
         }
     }
 }

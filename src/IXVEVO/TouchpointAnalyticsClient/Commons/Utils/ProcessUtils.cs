@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
 {
@@ -12,14 +13,30 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         {
             try
             {
-                int parentId = Convert.ToInt32(WmiUtils.GetSingleWmiValue<uint>(
-                    "root\\cimv2:Win32_Process WHERE ProcessId=" + Process.GetCurrentProcess().Id, "ParentProcessId"));
+                int parentId = GetParentProcessId(Process.GetCurrentProcess().Id);
                 return parentId == 0 ? null : Process.GetProcessById(parentId);
             }
             catch (Exception)
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The id of the process that started the given one; 0 when unknown.
+        /// </summary>
+        internal static int GetParentProcessId(int processId)
+        {
+            int parentId = Convert.ToInt32(WmiUtils.GetSingleWmiValue<uint>(
+                "root\\cimv2:Win32_Process WHERE ProcessId=" + processId, "ParentProcessId"));
+            // Without WMI (Mono on Linux) the parent is the second field after the name in /proc/<pid>/stat.
+            string stat = "/proc/" + processId + "/stat";
+            if (parentId == 0 && File.Exists(stat))
+            {
+                string text = File.ReadAllText(stat);
+                parentId = int.Parse(text.Substring(text.LastIndexOf(')') + 2).Split(' ')[1]);
+            }
+            return parentId;
         }
     }
 }
