@@ -7,8 +7,11 @@ using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication;
 using Xunit;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Tests
@@ -66,6 +69,29 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
 
             Assert.Equal(engineListening ? new[] { PipeName + ":Suspend:" } : new string[0], ReadRecord());
             Assert.Equal(new[] { Service("STOPPED", "") }, File.ReadAllLines(ScState));
+        }
+
+        [Theory]
+        [InlineData("ACK", true)]
+        [InlineData("Error", false)]
+        [InlineData("Unknown", false)]
+        public void SuspendSucceedsOnlyWhenTheEngineAcknowledges(string reply, bool expected)
+        {
+            using (var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            {
+                Task.Run(() =>
+                {
+                    server.WaitForConnection();
+                    var writer = new StreamWriter(server) { AutoFlush = true };
+                    writer.WriteLine(PipeName + ":Connection:");
+                    new StreamReader(server).ReadLine();
+                    writer.WriteLine(PipeName + ":" + reply + ":");
+                });
+                var helper = new HEPHelper();
+
+                Assert.True(helper.Connect(PipeName));
+                Assert.Equal(expected, helper.SuspendMonitoring());
+            }
         }
 
         [Theory]

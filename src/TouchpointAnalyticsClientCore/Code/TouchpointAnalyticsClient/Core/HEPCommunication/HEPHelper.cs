@@ -23,7 +23,7 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
         /// </summary>
         private HEPMessagesEnum _LastReceivedMessage = HEPMessagesEnum.Error;
         private NamedPipeClient _NamedPipeClient;
-        private bool _IsConnecting;
+        private int _IsConnecting;
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(HEPHelper));
         /// <summary>
@@ -42,14 +42,12 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
             // connect to finish.
             bool success = false;
 
-            if (!_IsConnecting)
+            if (Interlocked.CompareExchange(ref _IsConnecting, 1, 0) == 0)
             {
-                // The flag is set inside the task, so two quick calls can both pass the check
-                // before it is set.
+                // A message from an earlier connection must not count as this one's greeting.
+                _LastReceivedMessage = HEPMessagesEnum.Error;
                 Task.Run(() =>
                 {
-                    _IsConnecting = true;
-
                     try
                     {
                         _NamedPipeClient = new NamedPipeClient(pGuid, true);
@@ -62,8 +60,11 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
                         // If the constructor threw, _NamedPipeClient may still be null or hold the
                         // previous client. The exception stays inside the task and is not seen by
                         // Connect.
-                        _NamedPipeClient.MessageReceived -= OnMessageReceived;
-                        _NamedPipeClient.DisconnectedEvent -= OnDisconnected;
+                        if (_NamedPipeClient != null)
+                        {
+                            _NamedPipeClient.MessageReceived -= OnMessageReceived;
+                            _NamedPipeClient.DisconnectedEvent -= OnDisconnected;
+                        }
 
                         throw new Exception("Exception during connecting process", e);
                     }
@@ -71,7 +72,7 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
                 // A wait that times out falls through, and the result then depends only on
                 // _LastReceivedMessage.
                 _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT);
-                _IsConnecting = false;
+                Interlocked.Exchange(ref _IsConnecting, 0);
 
                 if (_LastReceivedMessage == HEPMessagesEnum.Connection)
                     success = true;
@@ -113,14 +114,12 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
         {
             bool success = false;
 
-            // Returns true after the wait even if it timed out or the reply was not a success.
-            // Only the connection state is checked.
+            // True only when the engine answers ACK before the wait times out.
             if (_NamedPipeClient.IsConnected)
             {
+                _LastReceivedMessage = HEPMessagesEnum.Error;
                 _NamedPipeClient.SendMessage(pMessage);
-                _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT);
-
-                success = true;
+                success = _AutoResetEvent.WaitOne(NAMED_PIPE_TIMEOUT) && _LastReceivedMessage == HEPMessagesEnum.ACK;
             }
 
             return success;
@@ -148,9 +147,8 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
 
             if ((messageParts.Length > 1) && (!string.IsNullOrEmpty(messageParts[0])) && (messageParts[0].ToLower() == _NamedPipeClient.PipeName.ToLower()))
             {
-                // When TryParse fails it sets the out field to the enum default, so an unknown
-                // command overwrites the last message.
-                Enum.TryParse(messageParts[1], true, out _LastReceivedMessage);
+                // An unknown command counts as Error, not as the enum's default (ACK).
+                _LastReceivedMessage = Enum.TryParse(messageParts[1], true, out HEPMessagesEnum received) ? received : HEPMessagesEnum.Error;
             }
             else
             {
