@@ -136,7 +136,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
                 Assert.Equal("ah-42", new IniFile(properties).GetStringSetting("General", "TouchpointAnalyticsClientID"));
                 Assert.Equal(HashStore.HashMatchingResult.MatchingHashes, NextRunStore().Validate(properties));
                 Assert.Equal("{\"h\":1}", CryptoUtils.DecryptString(File.ReadAllText(Data("History", "h1.json"))));
-                Assert.Equal("{\"c\":1}", File.ReadAllText(Data("History", "Compressed", "c1.gz")));
+                Assert.Equal("{\"c\":1}", CryptoUtils.DecryptString(File.ReadAllText(Data("History", "Compressed", "c1.gz"))));
                 Assert.Equal("state", CryptoUtils.DecryptString(File.ReadAllText(Data("Provider State", "TouchpointAnalyticsClientProviderState.dat"))));
                 Assert.Equal("{\"r\":1}", CryptoUtils.DecryptString(File.ReadAllText(Data("Transfer Interface", "retry-later", "r1.json"))));
 

@@ -100,7 +100,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 psInfo.CreateNoWindow = true;
                 psInfo.Arguments = schtasksargs;
                 LOG.Debug("Starting command to disable v3 task.");
-                Process p = Process.Start(psInfo);
+                using Process p = Process.Start(psInfo);
                 p.WaitForExit(5 * 1000);  //Wait 5 seconds for request to return
                 if (p.HasExited)
                 {
@@ -209,7 +209,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     try
                     {
                         //open zip file
-                        using (ZipArchive archive = new ZipArchive(fileInfo.OpenRead()))
+                        using (Stream zipStream = fileInfo.OpenRead())
+                        using (ZipArchive archive = new ZipArchive(zipStream))
                         {
                             //open first file in zip archive
                             using (Stream archiveStream = archive.Entries[0].Open())
@@ -217,9 +218,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                                 //read data from zip
                                 using (StreamReader streamReader = new StreamReader(archiveStream))
                                 {
-                                    String encryptedHistory = streamReader.ReadToEnd();
-                                    // The entry's text is stored as is, not encrypted, under the
-                                    // same name with a .gz extension.
+                                    String encryptedHistory = CryptoUtils.EncryptString(streamReader.ReadToEnd());
+                                    // The entry's text is stored encrypted, like the other history
+                                    // files, under the same name with a .gz extension.
                                     FileInfo f = new FileInfo(Path.Combine(hpTouchpointAnalyticsClientAppDataFolder, "History", "Compressed", fileInfo.Name.Replace(fileInfo.Extension, ".gz"))); //should be gz
                                     f.Directory.Create();
                                     FileVersioning.Instance.SetString(f, encryptedHistory);
