@@ -29,14 +29,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
 
             // Uses a 2-minute window of power events. A Power-Troubleshooter event in that window
             // is taken as a resume.
-            String currentTime = DateTime.UtcNow.ToString("o") + "Z";
+            String currentTime = DateTime.UtcNow.ToString("o");
             DateTime fromTime = DateTime.UtcNow;
             fromTime = fromTime.AddMinutes(-2);
-            String pastTime = fromTime.ToString("o") + "Z";
+            String pastTime = fromTime.ToString("o");
             EventLogQuery eventsQuery = new EventLogQuery("System", PathType.LogName, $"Event/System[Provider[@Name='Microsoft-Windows-Power-Troubleshooter'] and TimeCreated[@SystemTime > '{pastTime}'] and TimeCreated[@SystemTime < '{currentTime}']]");
 
-            EventLogReader logReader = new EventLogReader(eventsQuery);
-            bool resuming = logReader.ReadEvent() != null;
+            bool resuming;
+            using (EventLogReader logReader = new EventLogReader(eventsQuery))
+            {
+                resuming = logReader.ReadEvent() != null;
+            }
 
             //Normal OS running OR resuming
             if (TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue).TotalMinutes < 2 || resuming)

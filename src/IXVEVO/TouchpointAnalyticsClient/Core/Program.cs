@@ -204,7 +204,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             bool isRegistrySuccess = false;
             try
             {
-                Registry.LocalMachine.OpenSubKey(RegPath, true).SetValue(RegKey, RegValue, registryValueKind);
+                using (RegistryKey rkey = Registry.LocalMachine.OpenSubKey(RegPath, true))
+                {
+                    rkey.SetValue(RegKey, RegValue, registryValueKind);
+                }
                 isRegistrySuccess = true;
             }
             catch (Exception ex)
@@ -580,8 +583,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         // leaves 90000 ms to wait for the start.
                         int timeoutMilliseconds = 120000; //2 mins
 
-                        ServiceController hpLHAgent = new ServiceController("hpLHAgent");
-                        ServiceController hpLHWatchdog = new ServiceController("hpLHWatchdog");
+                        using ServiceController hpLHAgent = new ServiceController("hpLHAgent");
+                        using ServiceController hpLHWatchdog = new ServiceController("hpLHWatchdog");
 
                         //stop LHAgent
                         int startTickCount = Environment.TickCount;
@@ -619,7 +622,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         if (hpLHWatchdog.Status == ServiceControllerStatus.Stopped)
                         {
                             hpLHWatchdog.Start();
-                            hpLHWatchdog.WaitForStatus(ServiceControllerStatus.Running, watchdogTimeout);
+                            hpLHWatchdog.WaitForStatus(ServiceControllerStatus.Running, timeout);
                         }
                     }
                     catch (Exception ex)

@@ -137,6 +137,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     string assemblyPath = Path.Combine(executableFolder, assembly.Key);
 
                     bool is_valid = true;
+                    string actualHash = null;
                     if (isWin7)
                     {
                         //hashing for win7
@@ -144,7 +145,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         {
                             // If the file is missing, ReadAllBytes throws here without a local
                             // catch, so the error reaches the unhandled exception handler.
-                            if (Convert.ToBase64String(sha512Managed.ComputeHash(File.ReadAllBytes(assemblyPath))) != assembly.Value)
+                            actualHash = Convert.ToBase64String(sha512Managed.ComputeHash(File.ReadAllBytes(assemblyPath)));
+                            if (actualHash != assembly.Value)
                             {
                                 is_valid = false;
                             }
@@ -166,9 +168,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
 
                     if (!is_valid)
                     {
-                        // ActualFileHash is read from CatHashHelper even on the Windows 7 path,
-                        // where CatHashHelper was not called for this file.
-                        LOG.DebugFormat(assembly.Key + " :: Expected-HASH : '" + assembly.Value + "', Actual-HASH : '" + CatHashHelper.ActualFileHash + "'");
+                        LOG.DebugFormat(assembly.Key + " :: Expected-HASH : '" + assembly.Value + "', Actual-HASH : '" + (isWin7 ? actualHash : CatHashHelper.ActualFileHash) + "'");
 
                         WriteLog("Invalid or tampered assembly: " + assemblyPath, (int)ExitCodes.INVALID_ASSEMBLY);
                         TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.INVALID_ASSEMBLY, true);
