@@ -29,29 +29,25 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
         public JsonBuilder()
         {
             _providerRunner = new ProviderRunner(new CoreProviderLoader()) {
-                UnitTransformer = (IUnitTransformer)this
+                UnitTransformer = this
             };
             if (TestingProperties.Instance.TestMode)
             {
                 if (TestingProperties.Instance.MaxConcurrentThreads.HasValue)
                 {
-                    if (TestingProperties.Instance.MaxConcurrentThreads.HasValue)
-                    {
-                        _providerRunner.MaxConcurrentProviders = (int)TestingProperties.Instance.MaxConcurrentThreads;
-                    }
+                    _providerRunner.MaxConcurrentProviders = TestingProperties.Instance.MaxConcurrentThreads.Value;
                 }
             }
-            int num = 0;
+            int maxHistoryFileSize = 0;
             // The size is configured in megabytes and converted to bytes, e.g. 1.5 MB becomes
             // floor(1.5 * 1024 * 1024) = 1572864.
-            float? nullable = TaConfigurationFile.Instance.ReadFloat("general.maxHistoryFileSizeMB");
-            if (nullable.HasValue)
+            float? maxHistoryFileSizeMB = TaConfigurationFile.Instance.ReadFloat("general.maxHistoryFileSizeMB");
+            if (maxHistoryFileSizeMB.HasValue)
             {
-                num = (int)Math.Floor((double)((nullable.Value * 1024f) * 1024f));
+                maxHistoryFileSize = (int)Math.Floor(maxHistoryFileSizeMB.Value * 1024f * 1024f);
             }
-            int maxHistoryFileSize = num;
             // A missing, zero or negative setting leaves the runner's own default limit in place.
-            if (num > 0)
+            if (maxHistoryFileSize > 0)
             {
                 _providerRunner.MaxHistoryFileSize = maxHistoryFileSize;
             }
@@ -75,24 +71,24 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Json
         {
             try
             {
-                string deployers = TouchpointAnalyticsClientProperties.Deployers;
-                string deployers2 = TaInstallerUtils.Deployers;
-                LOG.Debug("Deployers: Old -> " + deployers + " | New -> " + deployers2);
-                if (deployers != deployers2)
+                string oldDeployers = TouchpointAnalyticsClientProperties.Deployers;
+                string newDeployers = TaInstallerUtils.Deployers;
+                LOG.Debug("Deployers: Old -> " + oldDeployers + " | New -> " + newDeployers);
+                if (oldDeployers != newDeployers)
                 {
-LOG.Info("Resetting state...");
+                    LOG.Info("Resetting state...");
                     // Only the system provider's state file is removed; other providers keep their
                     // saved state.
-                    string text = Path.Combine(TouchpointAnalyticsClientConstants.ProviderStateFolder, "IXVEVO.TouchpointAnalyticsClient.Providers.System.SystemProvider.dat");
-                    if (File.Exists(text))
+                    string systemStateFile = Path.Combine(TouchpointAnalyticsClientConstants.ProviderStateFolder, "IXVEVO.TouchpointAnalyticsClient.Providers.System.SystemProvider.dat");
+                    if (File.Exists(systemStateFile))
                     {
                         LOG.Info("Resetting system state...");
-                        File.Delete(text);
-LOG.Info("Reset!");
+                        File.Delete(systemStateFile);
+                        LOG.Info("Reset!");
                     }
                     // Stores the new installer list so the reset happens once per change and not
                     // on every run.
-                    TouchpointAnalyticsClientPropertiesIni.Deployers = deployers2;
+                    TouchpointAnalyticsClientPropertiesIni.Deployers = newDeployers;
                 }
                 else
                 {
