@@ -71,8 +71,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.NOT_RUNNING_UNDER_SYSTEM, false);
             }
 
-            if ( 
-                setupPowerOptimization)
+            if (setupPowerOptimization)
             {
                 _powerOptmizations = new PowerOptimizations();
                 _powerOptmizations.Setup();
@@ -95,7 +94,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 if (!SecurityUtils.VerifyFileSignature(pathOfTheExecutingAssembly, "ltIeoabx6sZpCYtMVqVijvLX1V5z13IUSHfe0f+k9Ugu4Oe831hjLbAgZytxD/QcC6VXJRphRf8TaXgeKUMHKQ=="))
                 {
                     var fatalMessage = string.Format("Touchpoint Analytics Client executable didn't pass digital signature validation. Execution aborted: [{0}]", pathOfTheExecutingAssembly.FullName);
-                    Commons.Utils.EventLogUtils.WriteEntryInEvents(fatalMessage, EventLogEntryType.Error,WindowsEventCodes.CONFIGURATION_SIGNATIRE_VALIDATION_FAILED);
+                    EventLogUtils.WriteEntryInEvents(fatalMessage, EventLogEntryType.Error,WindowsEventCodes.CONFIGURATION_SIGNATIRE_VALIDATION_FAILED);
                     LOG.Fatal(fatalMessage);
                     TouchpointAnalyticsClientApplication.Exit(TouchpointAnalyticsClientApplication.ExitCode.SELF_VALIDATION_FAILED, false);
                 }
@@ -126,7 +125,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 {
                     var msg = "-- SECURITY WARNING -- TouchpointAnalyticsClientState.ini has been tampered with, resetting it";
                     LOG.Warn(msg);
-                    Commons.Utils.EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error,WindowsEventCodes.SECURITY_WARNING);
+                    EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error,WindowsEventCodes.SECURITY_WARNING);
                     TouchpointAnalyticsClientStateIni.Reset();
                 }
 
@@ -137,18 +136,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     TouchpointAnalyticsClientPropertiesIni.Reset();
 
                     // Resets log to info again (It was changed inside of TouchpointAnalyticsClientPropertiesIni.Reset())
-                    log4net.LogManager.Shutdown();
+                    LogManager.Shutdown();
                     TaLogManagement.InitializeLog();
                 }
                 else if (checkPropertiesIni == HashStore.HashMatchingResult.MismatchHashes)
                 {
                     var msg = "-- SECURITY WARNING -- TouchpointAnalyticsClientProperties.ini has been tampered with, resetting it";
                     LOG.Warn(msg);
-                    Commons.Utils.EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error,WindowsEventCodes.SECURITY_WARNING);
+                    EventLogUtils.WriteEntryInEvents(msg, EventLogEntryType.Error,WindowsEventCodes.SECURITY_WARNING);
                     TouchpointAnalyticsClientPropertiesIni.Reset();
 
                     // Resets log to info again (It was changed inside of TouchpointAnalyticsClientPropertiesIni.Reset())
-                    log4net.LogManager.Shutdown();
+                    LogManager.Shutdown();
                     TaLogManagement.InitializeLog();
                 }
             }
@@ -355,15 +354,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 {
                     // if max json size is set, then we'll change the `maxJsonSize` variable
                     if (TestingProperties.Instance.MaxJsonSize != null)
-                    {
-                        if (TestingProperties.Instance.MaxJsonSize != null)
-                            _maxJsonSize = (int)TestingProperties.Instance.MaxJsonSize;
-                    }
+                        _maxJsonSize = TestingProperties.Instance.MaxJsonSize.Value;
                 }
 
                 NonMainTasks.DisableV3Task();
 
-               var cloudHandler = new CloudUploaderHandler();
+                var cloudHandler = new CloudUploaderHandler();
 
                 List<FileInfo> jsons = null;
                 try
@@ -407,9 +403,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                     LOG.Warn($"Error while execution the cloud manager authentication process. Details: { ex.Message}");
                 }
 
-                TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Helper.HPPrivacyHelper.HandleAppRemoval();
+                HPPrivacyHelper.HandleAppRemoval();
 
-                if (TouchpointAnalyticsClientAPI.Code.Cloud.Utils.ShouldHelper.ShouldCollect())
+                if (ShouldHelper.ShouldCollect())
                 {
                     LOG.Warn($"ShouldCollect: True. Collecting data");
 
@@ -462,7 +458,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             catch (Exception e)
             {
                 LOG.Error(e.Message);
-			}
+            }
             finally
             {
                 LOG.InfoFormat("Finishing {0}", TouchpointAnalyticsClientConstants.ApplicationName);
@@ -664,7 +660,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         private static void UpdateCoreProcessPriority()
         {
             bool isValidCoreProcessPriority = false;
-            ProcessPriorityClass CoreProcessPriority = ProcessPriorityClass.Normal; ;
+            ProcessPriorityClass CoreProcessPriority = ProcessPriorityClass.Normal;
             try
             {
                 const string keyConfigCoreProcessPriority = "ProviderThrottle.taCoreProcessPriority";
