@@ -7,6 +7,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
+using TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Commons.Utils;
+using TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Core
 {
@@ -50,18 +52,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             }
             try
             {
-                Commons.Helper.GraphicsManufacturerHelper graphicsManufacturerHelper = new Commons.Helper.GraphicsManufacturerHelper();
+                GraphicsManufacturerHelper graphicsManufacturerHelper = new GraphicsManufacturerHelper();
                 // The file content is captured as text before DeleteFile runs below, so it can
                 // still be written to the event log.
-                var temp = ((Commons.Interfaces.IGraphicsManufactureFileInfo)graphicsManufacturerHelper).ToString();
+                var manufacturerInfo = graphicsManufacturerHelper.ToString();
                 // The content goes to the Windows event log only when this configuration flag is
                 // true.
                 var enableLog = TaConfigurationFile.Instance.ReadBool("GraphicsInfoProcss.LogJsonOnUpdate");
                 if (enableLog == true)
                 {
-                    Commons.Utils.EventLogUtils.WriteEntryInEvents(temp, EventLogEntryType.Information, WindowsEventCodes.GRAPHICS_INFO_JSON, "IXVEVO Touchpoint Analytics Client", EventLogEntryType.Information);
+                    Commons.Utils.EventLogUtils.WriteEntryInEvents(manufacturerInfo, EventLogEntryType.Information, WindowsEventCodes.GRAPHICS_INFO_JSON, TouchpointAnalyticsClientConstants.ApplicationName, EventLogEntryType.Information);
                 }
-                ((Commons.Interfaces.IGraphicsManufactureFileInfo)graphicsManufacturerHelper).DeleteFile();
+                graphicsManufacturerHelper.DeleteFile();
             }
             catch (Exception ex)
             {
@@ -77,10 +79,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             // Appends to the existing log file instead of starting a new one.
             TaLogManagement.InitializeLog(generateNewLogFile: false);
 
-            Commons.Objects.FileVersioning.Instance.BeginTransaction();
+            FileVersioning.Instance.BeginTransaction();
             LOG.InfoFormat("Setting AccountName to: {0}", accountName);
             TouchpointAnalyticsClientGeneralConfiguration.AccountName = accountName;
-            Commons.Objects.FileVersioning.Instance.Commit();
+            FileVersioning.Instance.Commit();
         }
 
         /// <summary>
@@ -175,12 +177,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
 
             // Strips the braces from the product code, for example "{ABC-123}" becomes "ABC-123",
             // before it is passed to Connect.
-            string productCode = TouchpointAnalyticsClientCommons.Code
-                .TouchpointAnalyticsClient.Commons.Utils.TaInstallerUtils.PRODUCT_CODE.Replace("{", "");
+            string productCode = TaInstallerUtils.PRODUCT_CODE.Replace("{", "");
             productCode = productCode.Replace("}", "");
 
-            TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication.HEPHelper hepHelper =
-                new TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication.HEPHelper();
+            HEPHelper hepHelper = new HEPHelper();
             // Monitoring is suspended only when the connection succeeds. Otherwise the update
             // proceeds without it.
             if (hepHelper.Connect(productCode))
@@ -207,12 +207,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             CleanGPUClientInfo();
             Service.ServiceManager.Start(args);
 
-            string productCode = TouchpointAnalyticsClientCommons.Code
-                .TouchpointAnalyticsClient.Commons.Utils.TaInstallerUtils.PRODUCT_CODE.Replace("{", "");
+            string productCode = TaInstallerUtils.PRODUCT_CODE.Replace("{", "");
             productCode = productCode.Replace("}", "");
 
-            TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication.HEPHelper hepHelper =
-                new TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPCommunication.HEPHelper();
+            HEPHelper hepHelper = new HEPHelper();
             if (hepHelper.Connect(productCode))
             {
                 hepHelper.ResumeMonitoring();
