@@ -61,13 +61,11 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core
             // Opens a FileVersioning transaction here. Nothing in this class commits it.
             FileVersioning.Instance.BeginTransaction();
             Unit unit = Unit.CreateDefault();
-            JObject payload = new JObject
+            farewellPayload = new JObject
             {
                 ["unit"] = JObject.FromObject(unit),
-                ["events"] = JArray.FromObject(new JArray{ GetDeviceConsentDataClass() })
+                ["events"] = new JArray { GetDeviceConsentDataClass() }
             };
-            payload.ToString();
-            farewellPayload = payload;
         }
 
         private static void UploadFarewellData()
