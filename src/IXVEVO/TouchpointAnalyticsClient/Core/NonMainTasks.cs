@@ -29,7 +29,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
         {
             try
             {
-                NonMainTasks.UninstallService();
+                UninstallService();
 
                 // Start the uninstaller
                 String uninstallFilePath = Path.Combine(TouchpointAnalyticsClientConstants.InstallerPath, TouchpointAnalyticsClientConstants.InstallerExeName);
@@ -92,7 +92,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             {
                 string schtaskspath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe");
                 // The task name is quoted because it contains spaces and backslashes.
-                string schtasksargs = string.Format("/Change /TN \"" + taskName + "\" /DISABLE");
+                string schtasksargs = "/Change /TN \"" + taskName + "\" /DISABLE";
                 ProcessStartInfo psInfo = new ProcessStartInfo();
                 psInfo.UseShellExecute = false;
                 psInfo.WorkingDirectory = TouchpointAnalyticsClientConstants.BaseExecutablePath;
@@ -154,12 +154,12 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 LOG.Info("Migrating ActiveHealthId...");
                 string ahId = null;
                 // Read the file line by line.
-                foreach (string kvp in File.ReadLines(v3IdFile.FullName))
+                foreach (string line in File.ReadLines(v3IdFile.FullName))
                 {
                     // Takes the text after the first '='. Any further '=' parts are dropped.
-                    if (kvp.Contains("ActiveHealthID="))
+                    if (line.Contains("ActiveHealthID="))
                     {
-                        ahId = kvp.Split('=')[1];
+                        ahId = line.Split('=')[1];
                         break;
                     }
                 }
