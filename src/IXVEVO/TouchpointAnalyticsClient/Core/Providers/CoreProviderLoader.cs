@@ -29,7 +29,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
             List<Commons.Provider> providers = base.InternalLoadClasses() ?? new List<Commons.Provider>();
             // Refresh and filter only run on a non-empty list; the apps provider is still added
             // either way.
-            if (providers != null && providers.Count > 0) {
+            if (providers.Count > 0) {
                 RefreshProviders(providers);
                 FilterProviders(providers);
             }
@@ -99,7 +99,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
                 }
                 // The event log entry is written only when the outer block fails, carrying errors
                 // gathered so far.
-                LogErrorInEventViewer(Convert.ToString(errors), WindowsEventCodes.LogSearchForProviderErrors);
+                LogErrorInEventViewer(errors.ToString(), WindowsEventCodes.LogSearchForProviderErrors);
                 LOG.Info(exception);
             }
         }
@@ -150,7 +150,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
                             // A skipped provider keeps its previous run time re-recorded, so the
                             // save below does not lose it.
                             DateTime? lastExecutionOfProvider = _lastExecutions.LastExecutionFromProvider(provider.Name);
-                            if (lastExecutionOfProvider != null && lastExecutionOfProvider.HasValue)
+                            if (lastExecutionOfProvider.HasValue)
                             {
                                 _lastExecutions.FinishedProviderRun(provider, lastExecutionOfProvider.Value);
                             }
@@ -214,7 +214,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
                 if (providerRunCounterFile.Exists)
                 {
                     string fileValue = FileSystemUtils.ReadLineWithPermission(providerRunCounterFile);
-                    if(!String.IsNullOrEmpty(fileValue) || !String.IsNullOrWhiteSpace(fileValue))
+                    if(!String.IsNullOrEmpty(fileValue))
                     {
 
                         if (Int32.TryParse(fileValue, out executionCounter))
