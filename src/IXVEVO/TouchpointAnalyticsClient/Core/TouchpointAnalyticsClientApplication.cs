@@ -1,5 +1,6 @@
 using IXVEVO.TouchpointAnalyticsClient.Commons.CriticalEvent;
 using System;
+using System.IO;
 using System.Reflection;
 
 namespace IXVEVO.TouchpointAnalyticsClient.Core
@@ -52,9 +53,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             {
                 try
                 {
-                    var type = System.Reflection.Assembly.LoadFile(System.IO.Path.Combine(new System.IO.FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName, "TouchpointAnalyticsClientCommons.dll")).GetType("IXVEVO.TouchpointAnalyticsClient.Commons.Security.HashStore");
-                    var inst = type.GetProperty("Instance", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).GetValue(null);
-                    type.GetMethod("Save", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(inst, null);
+                    var type = Assembly.LoadFile(Path.Combine(new FileInfo(Assembly.GetEntryAssembly().Location).DirectoryName, "TouchpointAnalyticsClientCommons.dll")).GetType("IXVEVO.TouchpointAnalyticsClient.Commons.Security.HashStore");
+                    var instance = type.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static).GetValue(null);
+                    type.GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(instance, null);
                 }
                 catch (Exception)
                 {

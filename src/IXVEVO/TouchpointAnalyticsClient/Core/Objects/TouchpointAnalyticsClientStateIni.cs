@@ -7,7 +7,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Objects
     /// </summary>
     public class TouchpointAnalyticsClientStateIni : BaseTouchpointAnalyticsClientStateIni
     {
-       private const string APPLICATION_ENABLED = "ApplicationEnabled";
+        private const string APPLICATION_ENABLED = "ApplicationEnabled";
         internal static string BackingFile
         {
             get { return INI_PATH; }
@@ -24,7 +24,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Objects
         public static bool ApplicationEnabled
         {
             // Defaults to true, so the application counts as enabled when the setting is absent.
-            get { return TouchpointAnalyticsClientStateIni._INI_FILE.GetBoolSetting("General", APPLICATION_ENABLED, true); }
+            get { return _INI_FILE.GetBoolSetting("General", APPLICATION_ENABLED, true); }
             set { _INI_FILE.AddSetting("General", APPLICATION_ENABLED, value); }
         }
     }

@@ -131,7 +131,7 @@ namespace TouchpointAnalyticsClientCore.Code.TouchpointAnalyticsClient.Core.HEPC
         /// <param name="pPipeStream"></param>
         private void OnDisconnected(AbstractConnectionService pPipeStream)
         {
-            LOG.InfoFormat(String.Format("Named Pipe server disconnected {0}", pPipeStream));
+            LOG.InfoFormat("Named Pipe server disconnected {0}", pPipeStream);
             _AutoResetEvent.Set();
         }
         
