@@ -75,11 +75,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 // Keeps logs created in the last 5 days.
                 DateTime dateTimeToCleanUp = DateTime.Now.AddDays(-5);
 
-                LogFileCleanupTask logUpTask = new LogFileCleanupTask();
+                LogFileCleanupTask cleanupTask = new LogFileCleanupTask();
                 // Calls overloads with fewer arguments, so the directory and prefix come from
                 // another part of this class.
-                logUpTask.CleanUp(dateTimeToCleanUp);
-                logUpTask.CleanUp("hp-touchpoint-analytics-service.log", dateTimeToCleanUp);
+                cleanupTask.CleanUp(dateTimeToCleanUp);
+                cleanupTask.CleanUp("hp-touchpoint-analytics-service.log", dateTimeToCleanUp);
             }
             catch (Exception)
             {

@@ -113,7 +113,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
             CryptoUtils.InitEnigmaAlgorithm();
 
             string executableFolder = new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName;
-            List<string> argumentList = new List<string>(args != null ? args : new string[0]);
+            List<string> argumentList = new List<string>(args ?? new string[0]);
 
             // Special workaround for windows 7. Original Hashing is not working for Win-7 OS
             bool isWin7 = Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1;
@@ -136,7 +136,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                 {
                     string assemblyPath = Path.Combine(executableFolder, assembly.Key);
 
-                    bool is_valid = true;
+                    bool isValid = true;
                     string actualHash = null;
                     if (isWin7)
                     {
@@ -148,7 +148,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                             actualHash = Convert.ToBase64String(sha512Managed.ComputeHash(File.ReadAllBytes(assemblyPath)));
                             if (actualHash != assembly.Value)
                             {
-                                is_valid = false;
+                                isValid = false;
                             }
                         }
 
@@ -158,15 +158,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core
                         // On this path any exception from validation counts as a mismatch.
                         try
                         {
-                            is_valid = CatHashHelper.Validate(assembly, assemblyPath);
+                            isValid = CatHashHelper.Validate(assembly, assemblyPath);
                         }
                         catch (Exception)
                         {
-                            is_valid = false;
+                            isValid = false;
                         }
                     }
 
-                    if (!is_valid)
+                    if (!isValid)
                     {
                         LOG.DebugFormat(assembly.Key + " :: Expected-HASH : '" + assembly.Value + "', Actual-HASH : '" + (isWin7 ? actualHash : CatHashHelper.ActualFileHash) + "'");
 

@@ -23,7 +23,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(ProviderConfigurationParser));
 
         public List<ProviderConfiguration> Parse(string configurationString) {
-            List<ProviderConfiguration>  configurations = new List<ProviderConfiguration>();
+            List<ProviderConfiguration> configurations = new List<ProviderConfiguration>();
             // Null or empty input yields an empty list, so no provider is removed.
             if (string.IsNullOrEmpty(configurationString)) {
                 LOG.Info("No configuration was informed");
@@ -47,9 +47,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Core.Providers {
 
                     // The Configuration and Value groups capture in pairs, so the same index links
                     // a key to its comma list.
-                    string[] aValues = values.Captures[configurationIterator].Value.Split(',');
+                    string[] valueNames = values.Captures[configurationIterator].Value.Split(',');
                     List<ProviderConfigurationRule> rules = new List<ProviderConfigurationRule>();
-                    foreach (string valueName in aValues) {
+                    foreach (string valueName in valueNames) {
                         ProviderConfigurationRule.RuleMode ruleMode = ProviderConfigurationRule.RuleMode.INCLUDE;
 
                         string valueNameToParse = valueName.Trim();
