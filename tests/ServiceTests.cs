@@ -77,19 +77,21 @@ namespace IXVEVO.TouchpointAnalyticsClient.Tests
         [InlineData("Unknown", false)]
         public void SuspendSucceedsOnlyWhenTheEngineAcknowledges(string reply, bool expected)
         {
-            using (var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+            // A pipe of its own: the helper of an earlier case reconnects to its pipe and could take this server.
+            string pipe = PipeName + "-" + reply;
+            using (var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
                 Task.Run(() =>
                 {
                     server.WaitForConnection();
                     var writer = new StreamWriter(server) { AutoFlush = true };
-                    writer.WriteLine(PipeName + ":Connection:");
+                    writer.WriteLine(pipe + ":Connection:");
                     new StreamReader(server).ReadLine();
-                    writer.WriteLine(PipeName + ":" + reply + ":");
+                    writer.WriteLine(pipe + ":" + reply + ":");
                 });
                 var helper = new HEPHelper();
 
-                Assert.True(helper.Connect(PipeName));
+                Assert.True(helper.Connect(pipe));
                 Assert.Equal(expected, helper.SuspendMonitoring());
             }
         }
