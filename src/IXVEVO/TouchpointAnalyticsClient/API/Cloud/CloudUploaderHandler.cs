@@ -1,4 +1,5 @@
 using IXVEVO.TouchpointAnalyticsClient.API.Cloud.Utils;
+using IXVEVO.TouchpointAnalyticsClient.API.DataGeneration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Properties;
@@ -23,7 +24,6 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
     public class CloudUploaderHandler
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(CloudUploaderHandler));
-        private static readonly string JSON_FOLDER = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "JSON Files");
         private static readonly string HISTORY_FOLDER = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "History");
         private static readonly string RETRY_FOLDER = Path.Combine(TouchpointAnalyticsClientConstants.CommonDataFolderPath, "Transfer Interface", "retry-later");
 
@@ -75,10 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.Cloud
         /// </summary>
         public FileInfo SaveToDisk(string json, string dataClassName, bool farewell)
         {
-            Directory.CreateDirectory(JSON_FOLDER);
-            var file = new FileInfo(Path.Combine(JSON_FOLDER, string.Format("{0}_{1:yyyyMMddHHmmssfff}.json", dataClassName, DateTime.Now)));
-            File.WriteAllText(file.FullName, json, new UTF8Encoding(false));
-            return file;
+            return ProviderRunner.WriteJsonFile(string.Format("{0}_{1:yyyyMMddHHmmssfff}.json", dataClassName, DateTime.Now), json);
         }
 
         /// <summary>

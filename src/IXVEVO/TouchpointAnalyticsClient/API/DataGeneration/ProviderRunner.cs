@@ -101,10 +101,19 @@ namespace IXVEVO.TouchpointAnalyticsClient.API.DataGeneration
 
         private static FileInfo Write(string json, int number)
         {
-            Directory.CreateDirectory(JSON_FOLDER);
-            var file = new FileInfo(Path.Combine(JSON_FOLDER, string.Format("Providers_{0:yyyyMMddHHmmssfff}_{1}.json", DateTime.Now, number)));
-            File.WriteAllText(file.FullName, json, new UTF8Encoding(false));
+            FileInfo file = WriteJsonFile(string.Format("Providers_{0:yyyyMMddHHmmssfff}_{1}.json", DateTime.Now, number), json);
             LOG.Info("Wrote " + file.FullName);
+            return file;
+        }
+
+        /// <summary>
+        /// Writes the text, UTF-8 without a byte order mark, as the named file in "JSON Files".
+        /// </summary>
+        internal static FileInfo WriteJsonFile(string name, string json)
+        {
+            Directory.CreateDirectory(JSON_FOLDER);
+            var file = new FileInfo(Path.Combine(JSON_FOLDER, name));
+            File.WriteAllText(file.FullName, json, new UTF8Encoding(false));
             return file;
         }
     }
